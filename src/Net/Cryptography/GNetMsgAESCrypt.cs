@@ -1,0 +1,70 @@
+using System;
+using System.Security.Cryptography;
+using System.IO;
+
+namespace Garvotia.SGS.Net.Cryptography
+{
+    public class GNetMsgAESCrypt : IGNetMsgCrypt
+    {
+        byte[] aes_iv_e, aes_iv_d;
+
+        private byte[] AESKey { get; set; }
+        private RijndaelManaged aes_cbc { get; set; }
+
+        public GNetMsgAESCrypt()
+        {
+            AESKey = new byte[32];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                rng.GetBytes(AESKey);
+
+            aes_cbc = new RijndaelManaged();
+            aes_cbc.Key = AESKey;
+            aes_iv_e = new byte[16];
+            aes_iv_d = new byte[16];
+
+            for (int i = 0; i < 16; i++)
+            {
+                aes_iv_e[i] = 0;
+                aes_iv_d[i] = 0;
+            }
+
+            aes_cbc.IV = aes_iv_e;
+        }
+
+        public int GetChunkPadding { get { return 16; } }
+
+        public void Encrypt(IGNetChunk outChunk, int chunkSize)
+        {
+            var encryptedMessage = aes_cbc.CreateEncryptor().TransformFinalBlock(outChunk.GetBuffer(), 4, chunkSize - 4);
+            outChunk.Position = 4;
+            outChunk.SetLength(4);
+            outChunk.Write(encryptedMessage, 0, chunkSize - 4);
+            outChunk.Position = 0;
+        }
+
+        public void Decrypt(IGNetChunk inChunk, int startPosition, int chunkSize)
+        {
+            using (MemoryStream tb_reversed = new MemoryStream())
+            {
+                tb_reversed.Write(inChunk.GetBuffer(), startPosition + 4, chunkSize - 4);
+
+                if (tb_reversed.Length < 16)
+                {
+                    inChunk.Position = startPosition + chunkSize;
+                    throw new Exception("AES Decrypt: tb.Length < 16");
+                }
+
+                using (MemoryStream nextIv = new MemoryStream())
+                {
+                    nextIv.Write(tb_reversed.GetBuffer(), (int)tb_reversed.Length - 16, 16);
+                    aes_cbc.IV = aes_iv_d;
+                    var msgObj = aes_cbc.CreateDecryptor().TransformFinalBlock(tb_reversed.GetBuffer(), 0, (int)tb_reversed.Length);
+                    aes_iv_d = nextIv.GetBuffer();
+                    inChunk.Position = startPosition + 4;
+                    inChunk.Write(msgObj, 0, msgObj.Length);
+                    inChunk.Position = startPosition;
+                }
+            }
+        }
+    }
+}
