@@ -66,9 +66,9 @@ namespace Garvotia.SGS.Applogic
 		//     Starts the inactivity detector.
 		public void Start()
 		{
+			// Begins a fresh idle period.
+			this.lastActivityTickTimestamp.Value = DateTime.Now;
 			this.timer.Start();
-			// Resets the state to active but not the timestamp, so idle time is counted from
-			// construction or the last tick.
 			this.isActive.Value = true;
 		}
 
@@ -127,11 +127,10 @@ namespace Garvotia.SGS.Applogic
 				}
 				else if (!this.isActive.Value && this.CheckIsActive(DateTime.Now))
 				{
-					// Likewise, the state returns to active only if a resume handler is
-					// subscribed.
+					// The state returns to active whether or not a resume handler is subscribed.
+					this.isActive.Value = true;
 					if (this.ActivityResumeDetected != null)
 					{
-						this.isActive.Value = true;
 						this.ActivityResumeDetected(this, null);
 					}
 				}

@@ -19,6 +19,10 @@ namespace Garvotia.SGS.Net
             public uint SocketInactivityTimeout { get; set; }
         }
 
+        // Host tried over IPv6 when IPv4 fails; {0} is the host with '-' for '.'. The variable
+        // SGS_IPV6_FALLBACK_HOST, or a test, points it elsewhere, e.g. at localhost.
+        internal static string Ipv6FallbackHostFormat = Environment.GetEnvironmentVariable("SGS_IPV6_FALLBACK_HOST") ?? "ec2-{0}.compute-1.amazonaws.com";
+
         private ThreadSafeValue<bool> shouldContinue = new ThreadSafeValue<bool>(true);
         private ThreadSafeValue<bool> suspended = new ThreadSafeValue<bool>(false);
         private ThreadSafeValue<bool> connected = new ThreadSafeValue<bool>(false);
@@ -151,7 +155,7 @@ namespace Garvotia.SGS.Net
 
                 logger.Log("TCP Client Begin Connect", this);
                 var host = connectionData.Host.Replace('.', '-');
-                var dns  = ipv6Fallback ? String.Format("ec2-{0}.compute-1.amazonaws.com", host) : connectionData.Host;
+                var dns  = ipv6Fallback ? String.Format(Ipv6FallbackHostFormat, host) : connectionData.Host;
                 logger.Log(dns, null);
 
                 IAsyncResult result = tcpClient.BeginConnect(dns, connectionData.Port, null, null);

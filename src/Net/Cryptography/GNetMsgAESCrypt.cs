@@ -19,6 +19,8 @@ namespace Garvotia.SGS.Net.Cryptography
 
             aes_cbc = new RijndaelManaged();
             aes_cbc.Key = AESKey;
+            // Chunks come already padded to GetChunkPadding, and Encrypt keeps chunkSize - 4 bytes.
+            aes_cbc.Padding = PaddingMode.None;
             aes_iv_e = new byte[16];
             aes_iv_d = new byte[16];
 
