@@ -143,14 +143,10 @@ namespace Garvotia.SGS
 			LogicMsgArgs args = new LogicMsgArgs();
 			args.MessageId = uiEvent.data["msg_id"] as string;
 			args.Data = uiEvent.data["parameters"] as string;
-			EventHandler<LogicMsgArgs> handler = this.OnLogicMessageRecived;
-			if (handler != null)
-			{
-				handler(this, args);
-			}
+			this.raise(this.OnLogicMessageRecived, args);
 		}
 
-		private void raise(EventHandler<ConnectionStatusArgs> handler, ConnectionStatusArgs args)
+		private void raise<T>(EventHandler<T> handler, T args)
 		{
 			if (handler != null)
 			{

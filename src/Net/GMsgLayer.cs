@@ -134,11 +134,19 @@ namespace Garvotia.SGS.Net
             if (ping_timer != null)
                 ping_timer.Dispose();
 
-            if (handshake_timer != null)
-                handshake_timer.Dispose();
-
             ping_timer = null;
+            StopHandshakeTimer();
+        }
+
+        // Under send_lock. False when the timer was not running: IGM_ACCEPT came or the layer closed.
+        private bool StopHandshakeTimer()
+        {
+            if (handshake_timer == null)
+                return false;
+
+            handshake_timer.Dispose();
             handshake_timer = null;
+            return true;
         }
 
         private void OnInit(NetLayerEvent e)
@@ -168,12 +176,8 @@ namespace Garvotia.SGS.Net
         {
             lock (send_lock)
             {
-                // Null once IGM_ACCEPT has come or the layer is closed.
-                if (handshake_timer == null)
+                if (!StopHandshakeTimer())
                     return;
-
-                handshake_timer.Dispose();
-                handshake_timer = null;
             }
 
             logger.Log("Handshake timed out", this);
@@ -206,12 +210,7 @@ namespace Garvotia.SGS.Net
             {
                 case GNetMsg.IGM_ACCEPT:
                     lock (send_lock)
-                    {
-                        if (handshake_timer != null)
-                            handshake_timer.Dispose();
-
-                        handshake_timer = null;
-                    }
+                        StopHandshakeTimer();
                     Send(GNetMsg.IGM_ACCESS, out_msg => out_msg.W(ConnectionConfig));
                     break;
 
