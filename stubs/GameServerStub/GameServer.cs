@@ -290,6 +290,10 @@ namespace GameServerStub
                 catch (IOException)
                 {
                 }
+                catch (InvalidOperationException)
+                {
+                    // The peer has already closed the socket; its read loop closes the client.
+                }
                 msg.OutChunk.SetLength(0);
                 msg.OutChunk.Position = 0;
             }

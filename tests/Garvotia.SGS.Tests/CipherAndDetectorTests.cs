@@ -35,6 +35,29 @@ namespace Garvotia.SGS.Tests
         }
 
         [Fact]
+        public void AesDecryptChainsTheIvFromOneMessageToTheNext()
+        {
+            GNetMsgAESCrypt cipher = new GNetMsgAESCrypt();
+            GNetChunk sent = new GNetChunk();
+            sent.Write(68);
+            for (int i = 0; i < 64; i++)
+                sent.Write((byte)i);
+            byte[] plain = new byte[68];
+            Array.Copy(sent.GetBuffer(), plain, 68);
+            cipher.Encrypt(sent, 68);
+
+            // The 64 encrypted bytes arrive as two messages of a size field and 32 bytes each.
+            for (int part = 0; part < 2; part++)
+            {
+                GNetChunk received = new GNetChunk();
+                received.Write(36);
+                received.Write(sent.GetBuffer(), 4 + part * 32, 32);
+                cipher.Decrypt(received, 0, 36);
+                Assert.Equal(new ArraySegment<byte>(plain, 4 + part * 32, 32), new ArraySegment<byte>(received.GetBuffer(), 4, 32));
+            }
+        }
+
+        [Fact]
         public void DetectorReportsIdleFromStartAndActivityAgain()
         {
             SemaphoreSlim inactive = new SemaphoreSlim(0), resumed = new SemaphoreSlim(0);

@@ -61,7 +61,7 @@ namespace Garvotia.SGS.Net.Cryptography
                     nextIv.Write(tb_reversed.GetBuffer(), (int)tb_reversed.Length - 16, 16);
                     aes_cbc.IV = aes_iv_d;
                     var msgObj = aes_cbc.CreateDecryptor().TransformFinalBlock(tb_reversed.GetBuffer(), 0, (int)tb_reversed.Length);
-                    aes_iv_d = nextIv.GetBuffer();
+                    aes_iv_d = nextIv.ToArray();
                     inChunk.Position = startPosition + 4;
                     inChunk.Write(msgObj, 0, msgObj.Length);
                     inChunk.Position = startPosition;
