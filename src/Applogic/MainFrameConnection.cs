@@ -57,6 +57,12 @@ namespace Garvotia.SGS.Applogic
 		/// </summary>
 		private static int last_connected_port;
 		private ushort currentPort { get; set; }
+		/// <summary>
+		/// Host and group of the server being connected: the transfer's once a transfer is tried,
+		/// so that its remaining ports are tried on the transfer host.
+		/// </summary>
+		private string currentHost { get; set; }
+		private int currentGroupId { get; set; }
 		private ConnectionStatuses last_dispatched_connection_status;
 		private List<string> available_ports;
 		private LogicBase current_logic;
@@ -92,6 +98,8 @@ namespace Garvotia.SGS.Applogic
 		public void connect(LogicBase logic)
 		{
 			this.currentPort = get_available_port(this.connectionData.Ports);
+			this.currentHost = this.connectionData.Host;
+			this.currentGroupId = this.connectionData.GroupId;
 			this.current_logic = logic;
 			logic.Dispatcher.AddListener<NetMsgEvent>("message_notify", new Action<NetMsgEvent>(this.on_net_msg_notify));
 			logic.Dispatcher.AddListener<UIEvent>("socket_status", new Action<UIEvent>(this.on_socket_status));
@@ -285,6 +293,8 @@ namespace Garvotia.SGS.Applogic
 					// Cleared before connecting so that a failed transfer falls through to the
 					// normal retry logic.
 					this.retry_connection = null;
+					this.currentHost = text;
+					this.currentGroupId = num3;
 					this.current_logic.init_msg_layer(false, 5000u);
 					this.connection_status = EInternalStatuses.INTERNAL_CONNECTION_STATUS_CONNECTING_SOCKET;
 					this.dispatch_connection_status(ConnectionStatuses.CONNECTION_STATUS_CONNECTING_TRANSFER);
@@ -343,7 +353,7 @@ namespace Garvotia.SGS.Applogic
 					this.available_ports.RemoveAt(0);
 					this.connection_status = EInternalStatuses.INTERNAL_CONNECTION_STATUS_CONNECTING_SOCKET;
 					this.currentPort = Convert.ToUInt16(item);
-					this.current_logic.connect(this.connectionData.Host, this.currentPort, this.connectionData.GroupId, this.connectionData);
+					this.current_logic.connect(this.currentHost, this.currentPort, this.currentGroupId, this.connectionData);
 				}
 				break;
 			}

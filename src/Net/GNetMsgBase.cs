@@ -50,7 +50,7 @@ namespace Garvotia.SGS.Net
             if ((flags & ENetFlagsType.ENetCryptOut) > 0)
             {
                 int padding = cryptMethod.GetChunkPadding;
-                if ((OutChunk.Position - 4) % padding > 0)
+                if (padding > 0 && (OutChunk.Position - 4) % padding > 0)
                 {
                     padding -= (int)(OutChunk.Position - 4) % padding;
 
@@ -224,6 +224,9 @@ namespace Garvotia.SGS.Net
 
             if (method == ENetCryptType.ENetCryptAES)
                 cryptMethod = new GNetMsgAESCrypt();
+
+            if (method != ENetCryptType.ENetCryptNone)
+                flags |= ENetFlagsType.ENetCryptIn | ENetFlagsType.ENetCryptOut;
         }
 
 

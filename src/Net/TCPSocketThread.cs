@@ -128,6 +128,7 @@ namespace Garvotia.SGS.Net
 
             if (tcpClient != null)
                 tcpClient.Dispose();
+            connected.Value = false;
 
             msg.InChunkReady -= OnInChunkReady;
             msg.OutChunkReady -= OnOutChunkReady;
@@ -160,7 +161,9 @@ namespace Garvotia.SGS.Net
 
                 IAsyncResult result = tcpClient.BeginConnect(dns, connectionData.Port, null, null);
                 Boolean retVal = result.AsyncWaitHandle.WaitOne((int)connectionData.SocketConnectionTimeout);
-                tcpClient.EndConnect(result);
+                // On a timeout the connect is left pending; ProperSocketClose closes the client.
+                if (retVal)
+                    tcpClient.EndConnect(result);
                 
                 return retVal;
             }
@@ -219,8 +222,8 @@ namespace Garvotia.SGS.Net
             try {
                 if (tcpClient.Client != null && tcpClient.Connected) {
                     tcpClient.GetStream().Close();
-                    tcpClient.Close();
                 }
+                tcpClient.Close();
                 connected.Value = false;
             } catch (Exception ex) {
                 logger.Log(ex.Message, this);

@@ -30,20 +30,23 @@ namespace GameServerStub
 
         private readonly TcpListener listener;
         private readonly string sid;
-        private readonly int transfer_port;
+        private readonly string address;
+        private readonly string transfer_ports;
         private readonly Action<string> print;
         private readonly ILogger silent = new ThreadSafeLogger();
         private readonly List<Client> clients = new List<Client>();
         private int next_number;
 
         /// <summary>
-        /// sid null accepts any SID; transfer_port 0 serves clients here instead of sending them on.
+        /// sid null accepts any SID; transfer_ports null serves clients here instead of sending them
+        /// on to those comma-separated ports of 127.0.0.1. address is a loopback address to listen on.
         /// </summary>
-        public GameServer(int port, string sid, int transfer_port, Action<string> print)
+        public GameServer(int port, string sid, string transfer_ports, Action<string> print, string address = "127.0.0.1")
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
+            listener = new TcpListener(IPAddress.Parse(address), port);
+            this.address = address;
             this.sid = sid;
-            this.transfer_port = transfer_port;
+            this.transfer_ports = transfer_ports;
             this.print = print;
         }
 
@@ -56,7 +59,7 @@ namespace GameServerStub
         {
             listener.Start();
             new Thread(AcceptLoop) { IsBackground = true }.Start();
-            print("listening on 127.0.0.1:" + Port);
+            print("listening on " + address + ":" + Port);
         }
 
         /// <summary>
@@ -213,7 +216,7 @@ namespace GameServerStub
                 SID = ticket.SAccess_SID
             };
 
-            if (transfer_port > 0)
+            if (transfer_ports != null)
             {
                 byte[] address = IPAddress.Loopback.GetAddressBytes();
                 uint host = (uint)(address[0] | address[1] << 8 | address[2] << 16 | address[3] << 24);
@@ -221,9 +224,9 @@ namespace GameServerStub
                 Send(client, GNetMsg.IGM_CONNECTION_RETRY, msg => msg
                     .WI(ticket.SAccess_target_ID)
                     .WUI(host)
-                    .WT(transfer_port.ToString())
+                    .WT(transfer_ports)
                     .WI(ticket.SAccess_Group_ID)
-                    .WT(ticket.SAccess_target_location_ID), "to 127.0.0.1:" + transfer_port);
+                    .WT(ticket.SAccess_target_location_ID), "to 127.0.0.1:" + transfer_ports);
                 CloseClient(client);
                 return;
             }

@@ -35,25 +35,31 @@ namespace Garvotia.SGS.Tests
         }
 
         [Fact]
-        public void AesDecryptChainsTheIvFromOneMessageToTheNext()
+        public void AesChainsTheIvFromOneMessageToTheNext()
         {
             GNetMsgAESCrypt cipher = new GNetMsgAESCrypt();
-            GNetChunk sent = new GNetChunk();
-            sent.Write(68);
-            for (int i = 0; i < 64; i++)
-                sent.Write((byte)i);
-            byte[] plain = new byte[68];
-            Array.Copy(sent.GetBuffer(), plain, 68);
-            cipher.Encrypt(sent, 68);
+            byte[] plain = new byte[36];
+            plain[0] = 36;
+            for (int i = 4; i < 36; i++)
+                plain[i] = (byte)i;
 
-            // The 64 encrypted bytes arrive as two messages of a size field and 32 bytes each.
-            for (int part = 0; part < 2; part++)
+            // The same message is sent twice, and read back in order by the same instance.
+            byte[][] sent = new byte[2][];
+            for (int n = 0; n < 2; n++)
+            {
+                GNetChunk chunk = new GNetChunk();
+                chunk.Write(plain);
+                cipher.Encrypt(chunk, 36);
+                sent[n] = new ArraySegment<byte>(chunk.GetBuffer(), 0, (int)chunk.Length).ToArray();
+            }
+            Assert.NotEqual(sent[0], sent[1]);
+
+            foreach (byte[] bytes in sent)
             {
                 GNetChunk received = new GNetChunk();
-                received.Write(36);
-                received.Write(sent.GetBuffer(), 4 + part * 32, 32);
+                received.Write(bytes);
                 cipher.Decrypt(received, 0, 36);
-                Assert.Equal(new ArraySegment<byte>(plain, 4 + part * 32, 32), new ArraySegment<byte>(received.GetBuffer(), 4, 32));
+                Assert.Equal(plain, new ArraySegment<byte>(received.GetBuffer(), 0, (int)received.Length).ToArray());
             }
         }
 

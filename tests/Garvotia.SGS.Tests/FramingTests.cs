@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Text;
 using Garvotia.SGS.Applogic;
 using Garvotia.SGS.Net;
+using Garvotia.SGS.Net.Cryptography;
 using Garvotia.SGS.Net.Tickets;
 using Xunit;
 
@@ -57,6 +58,25 @@ namespace Garvotia.SGS.Tests
                 Assert.Equal(1, Feed(reader, written, 0, written.Length));
 
                 Assert.Equal(written, Frame(GNetMsg.IGM_ACCESS, msg => msg.W(pair[1])));
+            }
+        }
+
+        [Fact]
+        public void ASelectedCipherEncryptsWhatIsSentAndDecryptsWhatIsParsed()
+        {
+            foreach (ENetCryptType method in new[] { ENetCryptType.ENetCryptXOR, ENetCryptType.ENetCryptAES })
+            {
+                GNetMsgBase msg = new GNetMsgBase(silent);
+                msg.SetCryptKey(method);
+                byte[] sent = null;
+                msg.OutChunkReady += m => sent = new ArraySegment<byte>(m.OutChunk.GetBuffer(), 0, (int)m.OutChunk.Length).ToArray();
+                msg.WI(GNetMsg.IGM_GAME_LOGIC_MESSAGE).WT("bet").WT("ten coins").A();
+                Assert.DoesNotContain("ten coins", Encoding.ASCII.GetString(sent));
+
+                string read = null;
+                msg.InChunkReady += m => { m.RI(); m.RI(); read = m.RT() + " " + m.RT(); };
+                Assert.Equal(1, Feed(msg, sent, 0, sent.Length));
+                Assert.Equal("bet ten coins", read);
             }
         }
 

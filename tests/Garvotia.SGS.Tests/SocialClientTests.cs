@@ -21,9 +21,9 @@ namespace Garvotia.SGS.Tests
         private readonly List<string> lines = new List<string>();
         public readonly GameServer Game;
 
-        public Server(string sid = null, int transfer_port = 0)
+        public Server(string sid = null, string transfer_ports = null, string address = "127.0.0.1")
         {
-            Game = new GameServer(0, sid, transfer_port, Add);
+            Game = new GameServer(0, sid, transfer_ports, Add, address);
             Game.Start();
         }
 
@@ -98,6 +98,15 @@ namespace Garvotia.SGS.Tests
 
     public class SocialClientTests
     {
+        private static int RefusingPort()
+        {
+            TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
+            unused.Start();
+            int refusing = ((IPEndPoint)unused.LocalEndpoint).Port;
+            unused.Stop();
+            return refusing;
+        }
+
         [Fact]
         public void InitByLocationAndByGamestateConnects()
         {
@@ -169,19 +178,33 @@ namespace Garvotia.SGS.Tests
         }
 
         [Fact]
-        public void TheNextPortIsTriedWhenTheFirstRefuses()
+        public void TheNextPortIsTriedWhenOneRefusesOrDoesNotAnswer()
         {
-            TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
-            unused.Start();
-            int refusing = ((IPEndPoint)unused.LocalEndpoint).Port;
-            unused.Stop();
-
-            using (Server server = new Server())
-            using (Client client = new Client())
+            // A listener whose backlog is full leaves further connects unanswered.
+            TcpListener full = new TcpListener(IPAddress.Loopback, 0);
+            full.Start(0);
+            List<TcpClient> waiting = new List<TcpClient>();
+            for (int i = 0; i < 3; i++)
             {
-                client.Social.Init("127.0.0.1", refusing + "," + server.Ports, 1, "lobby", "sid");
+                waiting.Add(new TcpClient());
+                waiting[i].ConnectAsync(IPAddress.Loopback, ((IPEndPoint)full.LocalEndpoint).Port);
+            }
 
-                Assert.Equal(SimpleConnectionStatuses.CONNECTION_STATUS_READY, client.Next("OnConnect").SimpleStatus);
+            try
+            {
+                using (Server server = new Server())
+                using (Client client = new Client())
+                {
+                    client.Social.Init("127.0.0.1", RefusingPort() + "," + ((IPEndPoint)full.LocalEndpoint).Port + "," + server.Ports, 1, "lobby", "sid");
+
+                    // Within the 5 s connection timeout and the 10 s that the next port may take.
+                    Assert.Equal(SimpleConnectionStatuses.CONNECTION_STATUS_READY, client.Next("OnConnect").SimpleStatus);
+                }
+            }
+            finally
+            {
+                waiting.ForEach(waiter => waiter.Dispose());
+                full.Stop();
             }
         }
 
@@ -208,10 +231,11 @@ namespace Garvotia.SGS.Tests
         public void ATransferEndsOnTheSecondServer()
         {
             using (Server second = new Server())
-            using (Server first = new Server(null, second.Game.Port))
+            using (Server first = new Server(null, RefusingPort() + "," + second.Ports, "127.0.0.2"))
             using (Client client = new Client())
             {
-                client.Social.Init("127.0.0.1", first.Ports, 1, "lobby", "sid");
+                // The transfer's first port refuses, so its next one is tried on the transfer's host.
+                client.Social.Init("127.0.0.2", first.Ports, 1, "lobby", "sid");
 
                 client.Next("OnConnect");
                 first.WaitLine("send #1 IGM_CONNECTION_RETRY");

@@ -37,7 +37,10 @@ namespace Garvotia.SGS.Net.Cryptography
 
         public void Encrypt(IGNetChunk outChunk, int chunkSize)
         {
+            // Each message's last ciphertext block is the next message's IV, as Decrypt expects.
+            aes_cbc.IV = aes_iv_e;
             var encryptedMessage = aes_cbc.CreateEncryptor().TransformFinalBlock(outChunk.GetBuffer(), 4, chunkSize - 4);
+            Array.Copy(encryptedMessage, encryptedMessage.Length - 16, aes_iv_e, 0, 16);
             outChunk.Position = 4;
             outChunk.SetLength(4);
             outChunk.Write(encryptedMessage, 0, chunkSize - 4);
