@@ -30,7 +30,6 @@ namespace GameServerStub
 
         private readonly TcpListener listener;
         private readonly string sid;
-        private readonly string address;
         private readonly string transfer_ports;
         private readonly Action<string> print;
         private readonly ILogger silent = new ThreadSafeLogger();
@@ -44,7 +43,6 @@ namespace GameServerStub
         public GameServer(int port, string sid, string transfer_ports, Action<string> print, string address = "127.0.0.1")
         {
             listener = new TcpListener(IPAddress.Parse(address), port);
-            this.address = address;
             this.sid = sid;
             this.transfer_ports = transfer_ports;
             this.print = print;
@@ -59,7 +57,7 @@ namespace GameServerStub
         {
             listener.Start();
             new Thread(AcceptLoop) { IsBackground = true }.Start();
-            print("listening on " + address + ":" + Port);
+            print("listening on " + listener.LocalEndpoint);
         }
 
         /// <summary>
