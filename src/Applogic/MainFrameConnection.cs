@@ -42,11 +42,7 @@ namespace Garvotia.SGS.Applogic
 
 		public MainFrameConnection.EInternalStatuses connection_status;
 
-		private Garvotia.SGS.Events.EventDispatcher dispatcher = new Garvotia.SGS.Events.EventDispatcher();
-		/// <summary>
-		/// The reconnect code below uses the literal 3 rather than this constant, so both must
-		/// change together.
-		/// </summary>
+		private EventDispatcher dispatcher = new EventDispatcher();
 		private const int MAX_RECONNECT_ATTEMPTS = 3;
 		private ILogger logger;
 		private ConnectionData connectionData { get; set; }
@@ -68,7 +64,7 @@ namespace Garvotia.SGS.Applogic
 		private LogicBase current_logic;
 		private int _remaining_reconnects;
 		/// <summary>
-		/// Holds the parameters of a transfer message (msg 18). A later socket error reconnects to
+		/// Holds the parameters of a transfer message (IGM_CONNECTION_RETRY). A later socket error reconnects to
 		/// that host instead of retrying the same server.
 		/// </summary>
 		private Dictionary<string, object> retry_connection;
@@ -155,13 +151,13 @@ namespace Garvotia.SGS.Applogic
 			if (connection_status != this.last_dispatched_connection_status)
 			{
 				this.last_dispatched_connection_status = connection_status;
-				UIEvent uIEvent = new UIEvent("connection_status");
-				uIEvent.data["status"] = connection_status;
+				UIEvent statusEvent = new UIEvent("connection_status");
+				statusEvent.data["status"] = connection_status;
 				if (connection_status == ConnectionStatuses.CONNECTION_STATUS_DISCONNECTED || connection_status == ConnectionStatuses.CONNECTION_STATUS_DISCONNECTED_BAD_CREDENTIALS)
 				{
-					uIEvent.data["reason"] = this.last_disconnection_message;
+					statusEvent.data["reason"] = this.last_disconnection_message;
 				}
-				this.Dispatcher.Dispatch<UIEvent>(uIEvent);
+				this.Dispatcher.Dispatch<UIEvent>(statusEvent);
 				// Cleared after every dispatch so that an old reason is not reused.
 				this.last_disconnection_message = "";
 			}
@@ -172,15 +168,15 @@ namespace Garvotia.SGS.Applogic
 			this.logger.Log("omn(" + netMsgEvent.Msgid + ")", this);
 			switch (netMsgEvent.Msgid)
 			{
-			case 2:
+			case GNetMsg.IGM_ACCEPT:
 				if (this.connection_status == EInternalStatuses.INTERNAL_CONNECTION_STATUS_CONNECTED_SOCKET)
 				{
 					this.connection_status = EInternalStatuses.INTERNAL_CONNECTION_STATUS_ACCEPTED_SOCKET;
 				}
 				break;
-			// Msg 8 counts as a rejection only while a socket is live or after a socket error. It
+			// IGM_CONNECTION_CLOSE counts as a rejection only while a socket is live or after a socket error. It
 			// ends all reconnect attempts.
-			case 8:
+			case GNetMsg.IGM_CONNECTION_CLOSE:
 				if (this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_CONNECTED_SOCKET && this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_ACCEPTED_SOCKET && this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_CREDENTIALS_VALIDATED && this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_IN_CORRECT_GROUP && this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_FAILURE_SOCKET_ERROR)
 				{
 					break;
@@ -193,10 +189,10 @@ namespace Garvotia.SGS.Applogic
 				this.connection_status = EInternalStatuses.INTERNAL_CONNECTION_STATUS_FAILURE_CREDENTIALS_REJECTED;
 				this.dispatch_connection_status(ConnectionStatuses.CONNECTION_STATUS_DISCONNECTED);
 				break;
-			// Msg 9 means the credentials were rejected. It is accepted only right after the
+			// IGM_CONNECTION_REJECT means the credentials were rejected. It is accepted only right after the
 			// socket is accepted or after a socket error. It is reported as bad credentials, which
 			// blocks the later plain disconnect status.
-			case 9:
+			case GNetMsg.IGM_CONNECTION_REJECT:
 				if (this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_ACCEPTED_SOCKET && this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_FAILURE_SOCKET_ERROR)
 				{
 					break;
@@ -209,7 +205,7 @@ namespace Garvotia.SGS.Applogic
 				this.connection_status = EInternalStatuses.INTERNAL_CONNECTION_STATUS_FAILURE_CREDENTIALS_REJECTED;
 				this.dispatch_connection_status(ConnectionStatuses.CONNECTION_STATUS_DISCONNECTED_BAD_CREDENTIALS);
 				break;
-			case 11:
+			case GNetMsg.IGM_MESSAGE_DIALOG:
 				// Only the bits in mask 160 mark a failure. No status is dispatched here; the
 				// later socket close reports it.
 				if (((int)netMsgEvent.Parameters["flags"] & 160) != 0 && (this.connection_status == EInternalStatuses.INTERNAL_CONNECTION_STATUS_CONNECTED_SOCKET || this.connection_status == EInternalStatuses.INTERNAL_CONNECTION_STATUS_ACCEPTED_SOCKET || this.connection_status == EInternalStatuses.INTERNAL_CONNECTION_STATUS_CREDENTIALS_VALIDATED || this.connection_status == EInternalStatuses.INTERNAL_CONNECTION_STATUS_IN_CORRECT_GROUP || this.connection_status == EInternalStatuses.INTERNAL_CONNECTION_STATUS_FAILURE_SOCKET_ERROR))
@@ -222,7 +218,7 @@ namespace Garvotia.SGS.Applogic
 					this.connection_status = EInternalStatuses.INTERNAL_CONNECTION_STATUS_FAILURE_AFTER_CREDENTIALS_VALIDATED;
 				}
 				break;
-			case 12:
+			case GNetMsg.IGM_SESSION:
 				if (this.connection_status == EInternalStatuses.INTERNAL_CONNECTION_STATUS_ACCEPTED_SOCKET)
 				{
 					this.connection_status = EInternalStatuses.INTERNAL_CONNECTION_STATUS_CREDENTIALS_VALIDATED;
@@ -230,7 +226,7 @@ namespace Garvotia.SGS.Applogic
 				break;
 			// Reaching the group is the only point that refills the reconnect budget and reports
 			// READY.
-			case 13:
+			case GNetMsg.IGM_REGISTRATION_END:
 				this.current_logic.sync_socket_inactivity_timout();
 				if (this.connection_status == EInternalStatuses.INTERNAL_CONNECTION_STATUS_CREDENTIALS_VALIDATED)
 				{
@@ -239,7 +235,7 @@ namespace Garvotia.SGS.Applogic
 					this.dispatch_connection_status(ConnectionStatuses.CONNECTION_STATUS_READY);
 				}
 				break;
-			case 18:
+			case GNetMsg.IGM_CONNECTION_RETRY:
 				// A transfer is stored only when it targets this client's location or gamestate,
 				// and only after the credentials were validated.
 				if ((this.connection_status == EInternalStatuses.INTERNAL_CONNECTION_STATUS_CREDENTIALS_VALIDATED || this.connection_status == EInternalStatuses.INTERNAL_CONNECTION_STATUS_IN_CORRECT_GROUP) && (netMsgEvent.Parameters["location_ID"].ToString() == this.connectionData.TargetLocationId || (netMsgEvent.Parameters["location_ID"].ToString() == "" && (int)netMsgEvent.Parameters["gamestate_ID"] == this.connectionData.TargetId) || netMsgEvent.Parameters["location_ID"].ToString() == "gamestate." + this.connectionData.TargetId))
@@ -253,8 +249,8 @@ namespace Garvotia.SGS.Applogic
 		private void on_socket_status(UIEvent uiEvent)
 		{
 			this.logger.Log("oss(" + uiEvent.data["status"] + ")", this);
-			LogicBase.ESocketStatuses eSocketStatuses = (LogicBase.ESocketStatuses)uiEvent.data["status"];
-			switch (eSocketStatuses)
+			LogicBase.ESocketStatuses socketStatus = (LogicBase.ESocketStatuses)uiEvent.data["status"];
+			switch (socketStatus)
 			{
 			case LogicBase.ESocketStatuses.ESS_CONNECTED:
 				if (this.connection_status == EInternalStatuses.INTERNAL_CONNECTION_STATUS_CONNECTING_SOCKET)
@@ -283,22 +279,22 @@ namespace Garvotia.SGS.Applogic
 			case LogicBase.ESocketStatuses.ESS_ERROR:
 				if (this.retry_connection != null)
 				{
-					uint num = (uint)this.retry_connection["host"];
-					string text = (num & 255u)
-						+ "." + (num >> 8 & 255u)
-						+ "." + (num >> 16 & 255u)
-						+ "." + (num >> 24 & 255u);
-					ushort num2 = this.get_available_port(this.retry_connection["ports"].ToString());
-					int num3 = (int)this.retry_connection["group_id"];
+					uint address = (uint)this.retry_connection["host"];
+					string host = (address & 255u)
+						+ "." + (address >> 8 & 255u)
+						+ "." + (address >> 16 & 255u)
+						+ "." + (address >> 24 & 255u);
+					ushort port = this.get_available_port(this.retry_connection["ports"].ToString());
+					int group_id = (int)this.retry_connection["group_id"];
 					// Cleared before connecting so that a failed transfer falls through to the
 					// normal retry logic.
 					this.retry_connection = null;
-					this.currentHost = text;
-					this.currentGroupId = num3;
+					this.currentHost = host;
+					this.currentGroupId = group_id;
 					this.current_logic.init_msg_layer(false, 5000u);
 					this.connection_status = EInternalStatuses.INTERNAL_CONNECTION_STATUS_CONNECTING_SOCKET;
 					this.dispatch_connection_status(ConnectionStatuses.CONNECTION_STATUS_CONNECTING_TRANSFER);
-					this.current_logic.connect(text, num2, num3, this.connectionData);
+					this.current_logic.connect(host, port, group_id, this.connectionData);
 					return;
 				}
 				if (this.available_ports.Count == 0)
@@ -331,7 +327,7 @@ namespace Garvotia.SGS.Applogic
 						// disposes it. Its callback runs on a thread-pool thread.
 						System.Timers.Timer timer = new System.Timers.Timer(1000.0);
 						timer.AutoReset = false;
-						timer.Elapsed += delegate(object x, System.Timers.ElapsedEventArgs y)
+						timer.Elapsed += delegate(object sender, System.Timers.ElapsedEventArgs e)
 						{
 							this.current_logic.connect(this.connectionData.Host, this.currentPort, this.connectionData.GroupId, this.connectionData);
 						};
@@ -363,9 +359,9 @@ namespace Garvotia.SGS.Applogic
 		{
 			get
 			{
-				// True whenever the budget is below 3. This includes 0 after a failure, and also
-				// clients that are not reconnectable.
-				return this._remaining_reconnects < 3;
+				// True whenever the budget is below its maximum. This includes 0 after a failure,
+				// and also clients that are not reconnectable.
+				return this._remaining_reconnects < MAX_RECONNECT_ATTEMPTS;
 			}
 		}
 
@@ -373,7 +369,7 @@ namespace Garvotia.SGS.Applogic
 		{
 			// Non-reconnectable clients get a budget of 0, so any socket error after READY becomes
 			// DISCONNECTED.
-			this._remaining_reconnects = (this.connectionData.Reconnectable ? 3 : 0);
+			this._remaining_reconnects = (this.connectionData.Reconnectable ? MAX_RECONNECT_ATTEMPTS : 0);
 		}
 
 		/// <summary>
@@ -395,8 +391,8 @@ namespace Garvotia.SGS.Applogic
 		{
 			get
 			{
-				// Number of reconnects used so far, from 0 to 3.
-				return 3 - this._remaining_reconnects;
+				// Number of reconnects used so far, from 0 to MAX_RECONNECT_ATTEMPTS.
+				return MAX_RECONNECT_ATTEMPTS - this._remaining_reconnects;
 			}
 		}
 
