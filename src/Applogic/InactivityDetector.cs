@@ -37,7 +37,7 @@ namespace Garvotia.SGS.Applogic
 		//     activity tick.
 		public InactivityDetector(int inactivtyThresholdSecs = 60)
 		{
-			this.inactivtyThreshold = TimeSpan.FromSeconds((double)inactivtyThresholdSecs);
+			this.inactivtyThreshold = TimeSpan.FromSeconds(inactivtyThresholdSecs);
 			// Polls once per second, so detection can trail the threshold by up to a second.
 			// Elapsed runs on a thread-pool thread.
 			this.timer = new Timer(1000.0);

@@ -27,7 +27,7 @@ namespace Garvotia.SGS.Net
         public UInt16 PortRaw { get; private set; }
 
         public UInt32 SocketInactivityTimeout { get; set; }
-        private Thread socketThreads;
+        private Thread socketThread;
         private uint socket_connection_timeout;
 
         public GNetLayer(ILogger logger, IEventDispatchable dispatcher, uint socket_connection_timeout)
@@ -84,20 +84,20 @@ namespace Garvotia.SGS.Net
 
         public void Connect()
         {
-            Connect(Host, (int)PortRaw);
+            Connect(Host, PortRaw);
         }
 
         private void Connect(string host, int port)
         {
-            logger.Log(String.Format("Connect host:{0} port:{1}", host, port), (ILoggerSource)this);
+            logger.Log(String.Format("Connect host:{0} port:{1}", host, port), this);
 
             // Abort the previous worker before starting another, so only one thread uses the
             // shared Msg buffer.
-            if (socketThreads != null)
+            if (socketThread != null)
             {
                 // Perform the cleanup for a new connection
-                socketThreads.Abort();
-                socketThreads = null;
+                socketThread.Abort();
+                socketThread = null;
             }
 
             // Reset the buffer
@@ -106,11 +106,11 @@ namespace Garvotia.SGS.Net
             // create a new tcp socket thread and start it
             tcpSocketThread = new TCPSocketThread(Msg, dispatcher, logger);
 
-            socketThreads = new Thread(new ParameterizedThreadStart(tcpSocketThread.SocketThreadWorker));
-            socketThreads.Name = "TCP Thread: " + socketThreads.GetHashCode().ToString();
+            socketThread = new Thread(new ParameterizedThreadStart(tcpSocketThread.SocketThreadWorker));
+            socketThread.Name = "TCP Thread: " + socketThread.GetHashCode().ToString();
             // The timeouts are copied at connect time, so later changes to SocketInactivityTimeout
             // take effect only on the next Connect.
-            socketThreads.Start(new TCPSocketThread.ConnectionData() { Host = host, Port = port, SocketConnectionTimeout = socket_connection_timeout, SocketInactivityTimeout = SocketInactivityTimeout });
+            socketThread.Start(new TCPSocketThread.ConnectionData() { Host = host, Port = port, SocketConnectionTimeout = socket_connection_timeout, SocketInactivityTimeout = SocketInactivityTimeout });
         }
         public void ClientSuspended()
         {
@@ -127,7 +127,7 @@ namespace Garvotia.SGS.Net
         {
             // Does nothing before the first Connect. After that, every call closes the worker and
             // dispatches OnDestroy, including the call from the finalizer.
-            if (socketThreads != null)
+            if (socketThread != null)
             {
                 tcpSocketThread.Close();
                 dispatcher.Dispatch<NetLayerEvent>(new NetLayerEvent { Name = "OnDestroy" });
