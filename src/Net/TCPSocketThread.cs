@@ -160,12 +160,12 @@ namespace Garvotia.SGS.Net
                 logger.Log(dns, null);
 
                 IAsyncResult result = tcpClient.BeginConnect(dns, connectionData.Port, null, null);
-                Boolean retVal = result.AsyncWaitHandle.WaitOne((int)connectionData.SocketConnectionTimeout);
+                Boolean connectedInTime = result.AsyncWaitHandle.WaitOne((int)connectionData.SocketConnectionTimeout);
                 // On a timeout the connect is left pending; ProperSocketClose closes the client.
-                if (retVal)
+                if (connectedInTime)
                     tcpClient.EndConnect(result);
                 
-                return retVal;
+                return connectedInTime;
             }
             catch(Exception ex) 
             {
@@ -192,10 +192,10 @@ namespace Garvotia.SGS.Net
             BinaryReader binaryReader = new BinaryReader(tcpClient.GetStream());
             while (tcpClient.Connected && tcpClient.Available > 0)
             {                
-                long PositionInChunk = msg.InChunk.Position;
+                long positionInChunk = msg.InChunk.Position;
                 msg.InChunk.Position = msg.InChunk.Length;
                 msg.InChunk.Write(binaryReader.ReadBytes(tcpClient.Available));
-                msg.InChunk.Position = PositionInChunk;
+                msg.InChunk.Position = positionInChunk;
 
                 dispatcher.Dispatch<NetLayerEvent>(new NetLayerEvent
                 {

@@ -49,11 +49,11 @@ namespace Garvotia.SGS.Net.Cryptography
 
         public void Decrypt(IGNetChunk inChunk, int startPosition, int chunkSize)
         {
-            using (MemoryStream tb_reversed = new MemoryStream())
+            using (MemoryStream encryptedMessage = new MemoryStream())
             {
-                tb_reversed.Write(inChunk.GetBuffer(), startPosition + 4, chunkSize - 4);
+                encryptedMessage.Write(inChunk.GetBuffer(), startPosition + 4, chunkSize - 4);
 
-                if (tb_reversed.Length < 16)
+                if (encryptedMessage.Length < 16)
                 {
                     inChunk.Position = startPosition + chunkSize;
                     throw new Exception("AES Decrypt: tb.Length < 16");
@@ -61,12 +61,12 @@ namespace Garvotia.SGS.Net.Cryptography
 
                 using (MemoryStream nextIv = new MemoryStream())
                 {
-                    nextIv.Write(tb_reversed.GetBuffer(), (int)tb_reversed.Length - 16, 16);
+                    nextIv.Write(encryptedMessage.GetBuffer(), (int)encryptedMessage.Length - 16, 16);
                     aes_cbc.IV = aes_iv_d;
-                    var msgObj = aes_cbc.CreateDecryptor().TransformFinalBlock(tb_reversed.GetBuffer(), 0, (int)tb_reversed.Length);
+                    var decryptedMessage = aes_cbc.CreateDecryptor().TransformFinalBlock(encryptedMessage.GetBuffer(), 0, (int)encryptedMessage.Length);
                     aes_iv_d = nextIv.ToArray();
                     inChunk.Position = startPosition + 4;
-                    inChunk.Write(msgObj, 0, msgObj.Length);
+                    inChunk.Write(decryptedMessage, 0, decryptedMessage.Length);
                     inChunk.Position = startPosition;
                 }
             }
