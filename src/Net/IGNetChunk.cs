@@ -27,11 +27,11 @@ namespace Garvotia.SGS.Net
 
         ushort ReadUnsignedShort();
 
+        void Reset();
+
         /// <summary>
         /// Uncompress uses the zlib library this client is built on.
         /// </summary>
-        void Reset();
-
         void Uncompress();
 
         void Write(uint value);
