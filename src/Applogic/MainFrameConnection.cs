@@ -64,8 +64,8 @@ namespace Garvotia.SGS.Applogic
 		private LogicBase current_logic;
 		private int _remaining_reconnects;
 		/// <summary>
-		/// Holds the parameters of a transfer message (IGM_CONNECTION_RETRY). A later socket error reconnects to
-		/// that host instead of retrying the same server.
+		/// Holds the parameters of a transfer message (IGM_CONNECTION_RETRY). A later socket error
+		/// reconnects to that host instead of retrying the same server.
 		/// </summary>
 		private Dictionary<string, object> retry_connection;
 		/// <summary>
@@ -174,8 +174,8 @@ namespace Garvotia.SGS.Applogic
 					this.connection_status = EInternalStatuses.INTERNAL_CONNECTION_STATUS_ACCEPTED_SOCKET;
 				}
 				break;
-			// IGM_CONNECTION_CLOSE counts as a rejection only while a socket is live or after a socket error. It
-			// ends all reconnect attempts.
+			// IGM_CONNECTION_CLOSE counts as a rejection only while a socket is live or after a
+			// socket error. It ends all reconnect attempts.
 			case GNetMsg.IGM_CONNECTION_CLOSE:
 				if (this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_CONNECTED_SOCKET && this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_ACCEPTED_SOCKET && this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_CREDENTIALS_VALIDATED && this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_IN_CORRECT_GROUP && this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_FAILURE_SOCKET_ERROR)
 				{
@@ -189,9 +189,9 @@ namespace Garvotia.SGS.Applogic
 				this.connection_status = EInternalStatuses.INTERNAL_CONNECTION_STATUS_FAILURE_CREDENTIALS_REJECTED;
 				this.dispatch_connection_status(ConnectionStatuses.CONNECTION_STATUS_DISCONNECTED);
 				break;
-			// IGM_CONNECTION_REJECT means the credentials were rejected. It is accepted only right after the
-			// socket is accepted or after a socket error. It is reported as bad credentials, which
-			// blocks the later plain disconnect status.
+			// IGM_CONNECTION_REJECT means the credentials were rejected. It is accepted only right
+			// after the socket is accepted or after a socket error. It is reported as bad
+			// credentials, which blocks the later plain disconnect status.
 			case GNetMsg.IGM_CONNECTION_REJECT:
 				if (this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_ACCEPTED_SOCKET && this.connection_status != EInternalStatuses.INTERNAL_CONNECTION_STATUS_FAILURE_SOCKET_ERROR)
 				{
